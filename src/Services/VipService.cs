@@ -67,7 +67,7 @@ namespace TheoryDesktop.Services
         #region 试用期/直属邀请卡（对标 d 版 /license/pendingVip、/license/claimVip）
 
         /// <summary>试用补发状态（d 版 GET /license/pendingVip）：有待领天数 + 总天数上限</summary>
-        public static async Task<(bool Pending, int Count, int TotalDays)> GetPendingVipAsync()
+        public static async Task<(bool Has, int Count, int Days)> GetPendingVipAsync()
         {
             if (!SessionService.IsLoggedIn) return (false, 0, 0);
             try
