@@ -9,12 +9,13 @@ namespace TheoryServer
         {
             var s = api.State;
 
-            // 按数据中的考试规则从题库抽题；题库不足时按实际抽到的题计算满分，及格线按规则比例折算
+            // 按数据中的考试规则从题库抽题；题库不足时按实际抽到的题计算满分，及格线按规则比例折算。
+            // 该科目没有规则时不给 examRegular（由客户端用默认规则），也不出题
             api.On("POST", "/generateExamQuestions", false, r =>
             {
                 int subject = r.Int("subject");
-                var rule = s.Section("examRules").FirstOrDefault(x => (int)x["subject"] == subject)
-                           ?? throw new StubError("该科目暂无考试规则");
+                var rule = s.Section("examRules").FirstOrDefault(x => (int)x["subject"] == subject);
+                if (rule == null) return new { examRegular = (object)null, list = new List<JObject>() };
                 var bank = QuestionApi.Bank(s, r.Str("licenseType"), subject, 0, anyCity: true).OrderBy(_ => Random.Shared.Next()).ToList();
                 var paper = new List<JObject>();
                 double total = 0;
@@ -27,7 +28,7 @@ namespace TheoryServer
                 double pass = Math.Ceiling(total * (double)rule["passscore"] / (double)rule["totalscore"]);
                 return new
                 {
-                    examRegular = new
+                    examRegular = (object)new
                     {
                         totalscore = total, passscore = pass, time = (int)rule["time"],
                         judgescore = (double)rule["judgescore"], singlescore = (double)rule["singlescore"], multiscore = (double)rule["multiscore"]
