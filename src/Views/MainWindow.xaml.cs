@@ -621,9 +621,9 @@ namespace TheoryDesktop.Views
             win.ShowDialog();
         }
 
-        private void OpenPractice(PracticeMode mode, string chapterId, string title)
+        private void OpenPractice(PracticeMode mode, PracticeFilter filter, string title)
         {
-            var win = new PracticeWindow(_settings.CarModel, _settings.Subject, mode, chapterId, title, _settings.CityId)
+            var win = new PracticeWindow(_settings.CarModel, _settings.Subject, mode, filter, title, _settings.CityId)
             {
                 Owner = this
             };

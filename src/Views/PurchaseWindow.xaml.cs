@@ -309,7 +309,7 @@ namespace TheoryDesktop.Views
         }
 
         // ---- 生成二维码图片 ----
-        private static BitmapImage GenerateQr(string content)
+        internal static BitmapImage GenerateQr(string content)
         {
             using (var gen = new QRCodeGenerator())
             using (var data = gen.CreateQrCode(content, QRCodeGenerator.ECCLevel.M))
