@@ -55,10 +55,12 @@ namespace TheoryDesktop.Services
             return Camera;
         }
 
+        /// <summary>打开所选摄像头（已在运行则不重开），打不开返回 false</summary>
         public bool StartCamera()
         {
-            bool ok = EnsureCameraInstance().Start(CameraDeviceIndex);
-            CameraRunningChanged?.Invoke();
+            bool wasRunning = EnsureCameraInstance().IsRunning;
+            bool ok = Camera.Start(CameraDeviceIndex);
+            if (ok != wasRunning) CameraRunningChanged?.Invoke();
             return ok;
         }
 

@@ -79,7 +79,7 @@ namespace TheoryServer
 
         public StubState(string dataDir)
         {
-            Questions = JArray.Parse(File.ReadAllText(Path.Combine(dataDir, "questions.json"))).Cast<JObject>().ToList();
+            Questions = ((JArray)JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "questions.json")))["questions"]).Cast<JObject>().ToList();
             Content = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "content.json")));
         }
 

@@ -18,6 +18,7 @@ namespace TheoryDesktop.Tests
             var ex = await Assert.ThrowsAsync<ApiException>(() => LicenseService.ActivateAsync("ABCD-EFGH-IJKL-MNOP"));
             Assert.False(string.IsNullOrEmpty(ex.Message));
             Assert.Null(LocalStore.LoadLicense());
+            Assert.Matches("^[0-9A-F]{4}(-[0-9A-F]{4}){3}$", MachineCodeService.GetMachineCode());
         }
 
         [Fact]

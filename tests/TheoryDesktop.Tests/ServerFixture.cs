@@ -33,7 +33,8 @@ namespace TheoryDesktop.Tests
             string dataDir = Directory.CreateTempSubdirectory("theory-data").FullName;
             string shipped = Path.Combine(AppContext.BaseDirectory, "data");
             File.Copy(Path.Combine(shipped, "content.json"), Path.Combine(dataDir, "content.json"));
-            var questions = JArray.Parse(File.ReadAllText(Path.Combine(shipped, "questions.json")));
+            var bank = JObject.Parse(File.ReadAllText(Path.Combine(shipped, "questions.json")));
+            var questions = (JArray)bank["questions"];
             for (int i = 1; i <= GeneratedCount; i++)
             {
                 questions.Add(new JObject
@@ -43,7 +44,7 @@ namespace TheoryDesktop.Tests
                     ["cityId"] = 0, ["difficulty"] = 1
                 });
             }
-            File.WriteAllText(Path.Combine(dataDir, "questions.json"), questions.ToString());
+            File.WriteAllText(Path.Combine(dataDir, "questions.json"), bank.ToString());
 
             App = StubServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", dataDir });
             App.StartAsync().GetAwaiter().GetResult();
