@@ -31,8 +31,6 @@ namespace TheoryDesktop.Services
         public int Subject { get; private set; } = 1;
         public int ElapsedSeconds { get; private set; }
         public int NextPhotoRemainSeconds => PhotoIntervalSeconds - ElapsedSeconds % PhotoIntervalSeconds;
-        public DateTime StartTime { get; private set; }
-        public string EvidenceUrl { get; private set; }
         /// <summary>正在倒计时或比对中</summary>
         public bool Processing { get; private set; }
         /// <summary>本次训练的拍照记录（每次变化换成新列表，界面遍历时不受影响）</summary>
@@ -139,14 +137,12 @@ namespace TheoryDesktop.Services
             }
         }
 
-        /// <summary>签到成功（或恢复服务端进行中的训练）后开始每秒计时</summary>
+        /// <summary>签到成功（或恢复服务端进行中的训练）后从 elapsedSeconds 开始每秒计时</summary>
         public void BeginTiming(int subject, string studentId, string evidenceUrl, DateTime start, int elapsedSeconds)
         {
             _timer?.Dispose();
             Subject = subject;
             _studentId = studentId;
-            EvidenceUrl = evidenceUrl;
-            StartTime = start;
             ElapsedSeconds = elapsedSeconds;
             IsTiming = true;
             _timer = new Timer(Tick, null, 1000, 1000);
@@ -159,7 +155,6 @@ namespace TheoryDesktop.Services
             _timer = null;
             IsTiming = false;
             ElapsedSeconds = 0;
-            EvidenceUrl = null;
             StateChanged?.Invoke();
         }
 
