@@ -104,6 +104,8 @@ namespace TheoryDesktop
             // Setting MainWindow keeps the application's notion of the main window on the window
             // actually shown, since both startup paths replace it.
             Current.MainWindow = mainWin;
+            // 启动对话框序列已结束:此后关闭当前主窗口即结束进程(隐藏到托盘不算关闭)
+            Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
             mainWin.Show();
         }
 
@@ -114,6 +116,7 @@ namespace TheoryDesktop
         {
             var win = new ActivateWindow(machineCode, message);
             Current.MainWindow = win;
+            Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
             win.Show();
         }
     }
