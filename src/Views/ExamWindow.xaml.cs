@@ -840,10 +840,10 @@ namespace TheoryDesktop.Views
                 var q = _paper.Questions[i];
                 // The final score is worked out again from the stored selections through
                 // QuestionItem.Check, not read from _results. Questions never judged count as
-                // wrong here, because their empty selection is checked too.
+                // unanswered, not wrong, as in the submit confirmation.
                 var selected = _answers.TryGetValue(i, out var s) ? s.Select(x => x + 1).ToList() : new List<int>();
                 if (q.Check(selected)) { score += _paper.ScoreOf(q); correct++; }
-                else wrong++;
+                else if (IsLocked(i)) wrong++;
             }
             var pass = score >= _paper.PassScore;
             var unanswered = _paper.Questions.Count - correct - wrong;
@@ -911,6 +911,8 @@ namespace TheoryDesktop.Views
             _timer?.Stop();
             _wrongPopupTimer?.Stop();
             AudioService.Stop();
+            AudioService.Stopped -= OnAudioStopped;
+            AudioService.Failed -= OnAudioFailed;
             base.OnClosing(e);
         }
 

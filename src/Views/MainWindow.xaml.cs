@@ -12,6 +12,8 @@ namespace TheoryDesktop.Views
         private AppSettings _settings;
         private TrayService _tray;
         private MiniPanelWindow _miniPanel;
+        /// <summary>Counter for stats loads; a load that is no longer the latest drops its result.</summary>
+        private int _statsSeq;
 
         public MainWindow()
         {
@@ -320,6 +322,7 @@ namespace TheoryDesktop.Views
         {
             string carModel = _settings.CarModel;
             int subject = _settings.Subject;
+            int seq = ++_statsSeq;
 
             var records = LocalStore.LoadRecords(carModel, subject);
             int done = records.Count;
@@ -334,18 +337,23 @@ namespace TheoryDesktop.Views
             {
                 // The server pull runs on a worker thread. carModel and subject are locals
                 // captured at the start, so if the user switches model or subject during the pull,
-                // the refresh still reads the keys that were pulled.
+                // the refresh still reads the keys that were pulled, and is dropped once a later
+                // load has started.
                 _ = Task.Run(async () =>
                 {
                     await UserDataSync.PullAllAsync(carModel, subject);
                     // WrongCountText belongs to the UI thread, so the update is marshalled back
                     // through Dispatcher.Invoke.
-                    Dispatcher.Invoke(() => WrongCountText.Text = LocalStore.LoadWrongs(carModel, subject).Count.ToString());
+                    Dispatcher.Invoke(() =>
+                    {
+                        if (seq == _statsSeq) WrongCountText.Text = LocalStore.LoadWrongs(carModel, subject).Count.ToString();
+                    });
                 });
             }
 
             ShowLoading("正在加载题库统计...");
             int total = await QuestionService.GetQuestionCountAsync(carModel, subject, _settings.CityId);
+            if (seq != _statsSeq) return;
             // A count of zero or less falls back to the locally cached question file for the same
             // model, subject and city. If that file is also missing, the total shows 0.
             if (total <= 0)

@@ -80,7 +80,7 @@ namespace TheoryDesktop.Views
             // Double clicks are ignored so a second press does not start another drag.
             if (e.ClickCount == 1 && e.ButtonState == MouseButtonState.Pressed)
             {
-                _dragStart = e.GetPosition(this);
+                _dragStart = PointToScreen(e.GetPosition(this));
                 _dragged = false;
                 DragMoveSafe();
             }
@@ -98,7 +98,7 @@ namespace TheoryDesktop.Views
             base.OnMouseLeftButtonUp(e);
             if (_dragged)
             {
-                var p = e.GetPosition(this);
+                var p = PointToScreen(e.GetPosition(this));
                 // A drag that ends within 6 pixels of its start counts as a click, so a slightly
                 // shaky press still opens the target.
                 if (Math.Abs(p.X - _dragStart.X) < 6 && Math.Abs(p.Y - _dragStart.Y) < 6)

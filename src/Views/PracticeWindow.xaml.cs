@@ -987,8 +987,9 @@ namespace TheoryDesktop.Views
 
         protected override void OnClosed(EventArgs e)
         {
-            // Closing stores the current position under the same key as page turns.
-            SaveProgress();
+            // Closing stores the current position under the same key as page turns, once questions
+            // were shown; a closed hub or a failed or empty load keeps the stored position.
+            if (_questions.Count > 0) SaveProgress();
             // Unsubscribed here to match the constructor; audio is stopped so it doesn't keep
             // playing after the window closes.
             AudioService.Stopped -= OnAudioStopped;

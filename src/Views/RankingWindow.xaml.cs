@@ -16,6 +16,8 @@ namespace TheoryDesktop.Views
         private int _subject;
         private string _scope = "city";
         private readonly string _cityName;
+        /// <summary>Counter for ranking loads; a load that is no longer the latest drops its result.</summary>
+        private int _loadSeq;
 
         public RankingWindow(int subject, string cityName)
         {
@@ -72,11 +74,13 @@ namespace TheoryDesktop.Views
             // only the message showing.
             RankPanel.Children.Clear();
             MyRankCard.Visibility = Visibility.Collapsed;
+            int seq = ++_loadSeq;
 
             try
             {
                 // Only page 1 with 50 entries is requested; there is no paging beyond that.
                 var result = await ExamService.GetRankingAsync(_scope, _subject, 1, 50, _cityName);
+                if (seq != _loadSeq) return;
                 LoadingText.Visibility = Visibility.Collapsed;
 
                 // A rank of 0 or below, or no rank at all, means the user has no score on this
@@ -106,8 +110,9 @@ namespace TheoryDesktop.Views
             catch (ApiException ex)
             {
                 // Only ApiException is handled; the message replaces the loading text, which is
-                // still visible. Any other exception escapes the async void handler.
-                LoadingText.Text = ex.Message;
+                // still visible, unless a later load has started. Any other exception escapes the
+                // async void handler.
+                if (seq == _loadSeq) LoadingText.Text = ex.Message;
             }
         }
 

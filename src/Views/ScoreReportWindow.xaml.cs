@@ -20,6 +20,8 @@ namespace TheoryDesktop.Views
         /// </summary>
         private int _subject;
         private ExamStats _stats;
+        /// <summary>Counter for stats loads; a load that is no longer the latest drops its result.</summary>
+        private int _loadSeq;
 
         public ScoreReportWindow(int subject)
         {
@@ -57,14 +59,18 @@ namespace TheoryDesktop.Views
 
         private async System.Threading.Tasks.Task LoadAsync()
         {
+            int seq = ++_loadSeq;
             try
             {
                 // Only ApiException is caught here; any other exception escapes this async void
                 // handler.
-                _stats = await ExamService.GetExamStatsAsync(_subject);
+                var stats = await ExamService.GetExamStatsAsync(_subject);
+                if (seq != _loadSeq) return;
+                _stats = stats;
             }
             catch (ApiException ex)
             {
+                if (seq != _loadSeq) return;
                 MessageBox.Show(this, ex.Message, "加载失败", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // After a failed load an empty ExamStats is rendered so stale numbers from the
                 // previous subject are cleared.
