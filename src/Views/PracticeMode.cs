@@ -1,5 +1,3 @@
-using TheoryDesktop.Models;
-
 namespace TheoryDesktop.Views
 {
     public enum PracticeMode
