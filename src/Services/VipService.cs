@@ -38,8 +38,7 @@ namespace TheoryDesktop.Services
             if (string.IsNullOrEmpty(carModel)) carModel = "C1";
             _lastCarModel = carModel;
             if (!SessionService.IsLoggedIn) { CacheMap.Clear(); return new VipStatus(); }
-            CacheEntry cached = null;
-            CacheMap.TryGetValue(carModel, out cached);
+            CacheMap.TryGetValue(carModel, out var cached);
             if (!forceRefresh && cached != null && DateTime.Now - cached.Time < CacheTtl) return cached.Status;
             var status = new VipStatus();
             try

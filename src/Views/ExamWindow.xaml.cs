@@ -479,8 +479,7 @@ namespace TheoryDesktop.Views
             AnswerButtonsPanel.Children.Clear();
             for (int i = 0; i < optionCount; i++)
             {
-                var tag = q.Type == 1 ? (i == 0 ? "✓" : "✗") : ((char)('A' + i)).ToString();
-                var label = tag;
+                var label = q.Type == 1 ? (i == 0 ? "✓" : "✗") : ((char)('A' + i)).ToString();
                 var content = new TextBlock { Text = label, FontSize = 22, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 var btn = new Button
                 {
@@ -504,8 +503,7 @@ namespace TheoryDesktop.Views
             if (_paper == null || _answerButtons.Count == 0) return;
             var q = _paper.Questions[_index];
             var showResult = _submitted || IsLocked(_index);
-            HashSet<int> selected;
-            selected = _answers.TryGetValue(_index, out var sel) ? sel : new HashSet<int>();
+            var selected = _answers.TryGetValue(_index, out var sel) ? sel : new HashSet<int>();
             for (int i = 0; i < _answerButtons.Count; i++)
             {
                 var border = (Border)_answerButtons[i].Content;

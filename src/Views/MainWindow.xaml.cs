@@ -136,7 +136,7 @@ namespace TheoryDesktop.Views
         {
             try
             {
-                var (activeCount, unlockDays, expire) = await VipService.ClaimVipAsync();
+                var (_, unlockDays, expire) = await VipService.ClaimVipAsync();
                 string expText = expire.HasValue ? expire.Value.ToString("yyyy-MM-dd HH:mm:ss") : "-";
                 MessageBox.Show(this,
                     $"VIP激活成功！\n\n本次激活:{unlockDays}天\n有效期至:{expText}\n\n精选题、全真模拟考试已解锁。",
@@ -273,8 +273,8 @@ namespace TheoryDesktop.Views
         {
             // The styles are looked up by key through FindResource, which throws if PrimaryButton
             // or OutlineButton is not defined in reachable resources.
-            Subject1Btn.Style = (System.Windows.Style)FindResource(_settings.Subject == 1 ? "PrimaryButton" : "OutlineButton");
-            Subject4Btn.Style = (System.Windows.Style)FindResource(_settings.Subject == 4 ? "PrimaryButton" : "OutlineButton");
+            Subject1Btn.Style = (Style)FindResource(_settings.Subject == 1 ? "PrimaryButton" : "OutlineButton");
+            Subject4Btn.Style = (Style)FindResource(_settings.Subject == 4 ? "PrimaryButton" : "OutlineButton");
         }
 
         private async void Subject_Click(object sender, RoutedEventArgs e)
@@ -594,7 +594,7 @@ namespace TheoryDesktop.Views
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var svc = Services.TimingService.Instance;
+                var svc = TimingService.Instance;
                 // The "hh" format shows only the hours part of the time span and drops whole days.
                 // For example, 90000 seconds shows as 01:00:00.
                 TimingElapsedText.Text = TimeSpan.FromSeconds(elapsed).ToString(@"hh\:mm\:ss");
@@ -606,7 +606,7 @@ namespace TheoryDesktop.Views
 
         private void SyncTimingStatusBar()
         {
-            var svc = Services.TimingService.Instance;
+            var svc = TimingService.Instance;
             bool isTiming = svc.IsTiming;
             TimingStatusBar.Visibility = isTiming ? Visibility.Visible : Visibility.Collapsed;
 

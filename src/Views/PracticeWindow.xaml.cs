@@ -661,7 +661,7 @@ namespace TheoryDesktop.Views
                 BorderThickness = new Thickness(0),
                 Template = new ControlTemplate(typeof(Button))
                 {
-                    VisualTree = new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter))
+                    VisualTree = new FrameworkElementFactory(typeof(ContentPresenter))
                 }
             };
             btn.Click += Option_Click;
@@ -766,7 +766,7 @@ namespace TheoryDesktop.Views
             // Keyword sources are passed in this fixed order: assured, explain, then general
             // keyword.
             foreach (var inline in RichTextFormatter.QuestionInlines(
-                q.Question, assureBrush, basicBrush, new string[] { q.AssuredKeywords, q.ExplainKeywords, q.Keyword }))
+                q.Question, assureBrush, basicBrush, q.AssuredKeywords, q.ExplainKeywords, q.Keyword))
             {
                 QuestionText.Inlines.Add(inline);
             }

@@ -135,12 +135,8 @@ namespace TheoryDesktop.Views
             Brush rankColor;
             // Ranks 1 to 3 get their own colours and a larger font; all other ranks use the
             // subtitle brush.
-            string rankText = item.Rank.ToString();
             if (item.Rank == 1)
-            {
                 rankColor = new SolidColorBrush(Color.FromRgb(255, 145, 0));
-                rankText = "1";
-            }
             else if (item.Rank == 2)
                 rankColor = new SolidColorBrush(Color.FromRgb(142, 142, 163));
             else if (item.Rank == 3)
@@ -150,7 +146,7 @@ namespace TheoryDesktop.Views
 
             var rankTb = new TextBlock
             {
-                Text = rankText,
+                Text = item.Rank.ToString(),
                 FontSize = item.Rank <= 3 ? 20 : 15,
                 FontWeight = FontWeights.Bold,
                 Foreground = rankColor,

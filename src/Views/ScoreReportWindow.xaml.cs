@@ -49,7 +49,7 @@ namespace TheoryDesktop.Views
         {
             // The button Tag holds the subject code as a string ("1" or "4") and must parse as an
             // int.
-            var s = int.Parse((string)((System.Windows.Controls.Button)sender).Tag);
+            var s = int.Parse((string)((Button)sender).Tag);
             // Clicking the already selected subject skips the reload.
             if (s == _subject) return;
             _subject = s;
@@ -88,13 +88,13 @@ namespace TheoryDesktop.Views
             PassRateText.Text = pass + "%";
             bool good = pass >= 70;
             PassRateText.Foreground =
-                (System.Windows.Media.Brush)FindResource(good ? "SuccessBrush" : "DangerBrush");
+                (Brush)FindResource(good ? "SuccessBrush" : "DangerBrush");
             PassStatusText.Text = good ? "考试通过可能性较高,可以参加真实考试" : "考试通过可能性较低,建议继续练习";
             PassStatusText.Foreground =
-                (System.Windows.Media.Brush)FindResource(good ? "SuccessBrush" : "DangerBrush");
+                (Brush)FindResource(good ? "SuccessBrush" : "DangerBrush");
             PassStatusTag.Background = good
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE0, 0xF7, 0xF3))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0xF1, 0xF0));
+                ? new SolidColorBrush(Color.FromRgb(0xE0, 0xF7, 0xF3))
+                : new SolidColorBrush(Color.FromRgb(0xFF, 0xF1, 0xF0));
 
             TotalCountText.Text = _stats.TotalCount.ToString();
             PassCountText.Text = _stats.PassCount.ToString();
@@ -132,14 +132,14 @@ namespace TheoryDesktop.Views
             TrendCanvas.Children.Add(new Line
             {
                 X1 = padL, X2 = w - padR, Y1 = Y(90), Y2 = Y(90),
-                Stroke = (System.Windows.Media.Brush)FindResource("DangerBrush"), StrokeThickness = 1,
-                StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 3 },
+                Stroke = (Brush)FindResource("DangerBrush"), StrokeThickness = 1,
+                StrokeDashArray = new DoubleCollection { 4, 3 },
             });
 
             // 折线
             var polyline = new Polyline
             {
-                Stroke = (System.Windows.Media.Brush)FindResource("PrimaryBrush"),
+                Stroke = (Brush)FindResource("PrimaryBrush"),
                 StrokeThickness = 2, StrokeLineJoin = PenLineJoin.Round,
             };
             for (int i = 0; i < pts.Count; i++) polyline.Points.Add(new Point(X(i), Y(pts[i].Score)));
@@ -154,17 +154,17 @@ namespace TheoryDesktop.Views
                 var dot = new Ellipse
                 {
                     Width = 8, Height = 8,
-                    Fill = (System.Windows.Media.Brush)FindResource(ok ? "SuccessBrush" : "DangerBrush"),
+                    Fill = (Brush)FindResource(ok ? "SuccessBrush" : "DangerBrush"),
                 };
                 // Offset by half the 8-pixel size so the dot centre lands on the polyline vertex.
                 Canvas.SetLeft(dot, X(i) - 4); Canvas.SetTop(dot, Y(pts[i].Score) - 4);
                 TrendCanvas.Children.Add(dot);
 
-                var label = new System.Windows.Controls.TextBlock
+                var label = new TextBlock
                 {
                     Text = ((int)Math.Round(pts[i].Score)).ToString(),
                     FontSize = 10,
-                    Foreground = (System.Windows.Media.Brush)FindResource("SubTextBrush"),
+                    Foreground = (Brush)FindResource("SubTextBrush"),
                 };
                 // Label sits about 20 pixels above the point; near 100 it can be clipped by the
                 // canvas's ClipToBounds.

@@ -153,7 +153,7 @@ namespace TheoryDesktop.Views
                     // Status is compared as a string, so a numeric 0 from JSON also matches
                     // through ToString.
                     var auditstatus = r["auditstatus"]?.ToString();     // 0 通过 1 不通过 其它 待审
-                    string chText, reasonText;
+                    string chText;
                     SolidColorBrush chFg, chBg;
                     if (auditstatus == "0") { chText = "已通过"; chFg = Green; chBg = GreenBg; }
                     else if (auditstatus == "1") { chText = "未通过"; chFg = Red; chBg = RedBg; }
@@ -311,18 +311,18 @@ namespace TheoryDesktop.Views
         /// <summary>
         /// Shared static brushes are reused across all rows and windows.
         /// </summary>
-        private static readonly SolidColorBrush Green = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#00BFA5"));
-        private static readonly SolidColorBrush GreenBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#E0F2F1"));
-        private static readonly SolidColorBrush Blue = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#2979FF"));
-        private static readonly SolidColorBrush BlueBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#E3F2FD"));
-        private static readonly SolidColorBrush Purple = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#7C4DFF"));
-        private static readonly SolidColorBrush PurpleBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#EDE7F6"));
-        private static readonly SolidColorBrush Orange = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF9100"));
-        private static readonly SolidColorBrush OrangeBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#FFF3E0"));
-        private static readonly SolidColorBrush Red = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF5252"));
-        private static readonly SolidColorBrush RedBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#FFEBEE"));
-        private static readonly SolidColorBrush Gray = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#8E8EA3"));
-        private static readonly SolidColorBrush GrayBg = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#F0F0F5"));
+        private static readonly SolidColorBrush Green = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#00BFA5"));
+        private static readonly SolidColorBrush GreenBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E0F2F1"));
+        private static readonly SolidColorBrush Blue = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#2979FF"));
+        private static readonly SolidColorBrush BlueBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E3F2FD"));
+        private static readonly SolidColorBrush Purple = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7C4DFF"));
+        private static readonly SolidColorBrush PurpleBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EDE7F6"));
+        private static readonly SolidColorBrush Orange = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF9100"));
+        private static readonly SolidColorBrush OrangeBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFF3E0"));
+        private static readonly SolidColorBrush Red = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF5252"));
+        private static readonly SolidColorBrush RedBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFEBEE"));
+        private static readonly SolidColorBrush Gray = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8E8EA3"));
+        private static readonly SolidColorBrush GrayBg = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F0F0F5"));
 
         /// <summary>
         /// Row types exist only to feed the XAML bindings; property names must match the Binding

@@ -56,7 +56,7 @@ namespace TheoryDesktop.Views
                 });
                 // The installer is started before shutting down. /CLOSEAPPLICATIONS lets it close
                 // any instance still running.
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch (Exception)
             {
@@ -80,7 +80,7 @@ namespace TheoryDesktop.Views
         {
             // 强制更新:用户未点更新就关掉窗口 → 直接退出程序
             if (_info.ForceUpdate && !_updating)
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             base.OnClosing(e);
         }
     }
