@@ -14,16 +14,16 @@ namespace TheoryDesktop.Services
         public static readonly string SignInFail = Base + "signInFail.mp3";
         public static readonly string SignOutSuc = Base + "signOutSuc.mp3";
         public static readonly string SignOutFail = Base + "signOutFail.mp3";
-        public static readonly string Gc = Base + "gc.mp3";
+        public static readonly string Prepare = Base + "gc.mp3";
         public static readonly string FaceOk = Base + "faceOk.mp3";
         public static readonly string FaceFail = Base + "faceFail.mp3";
         public static readonly string OpenShotFail = Base + "openShotFail.mp3";
 
-        private static readonly string[] All = { SignInSuc, SignInFail, SignOutSuc, SignOutFail, Gc, FaceOk, FaceFail, OpenShotFail };
+        private static readonly string[] All = { SignInSuc, SignInFail, SignOutSuc, SignOutFail, Prepare, FaceOk, FaceFail, OpenShotFail };
 
         public static void PlayPrepare()
         {
-            AudioService.Play(Gc);
+            AudioService.Play(Prepare);
         }
 
         public static void PlayCaptureFail()

@@ -17,8 +17,8 @@ namespace TheoryDesktop.Views
     /// 答对自动下一题,答错弹出悬浮框(10秒自动关闭)并刷新当前分数。</summary>
     public partial class ExamWindow : Window
     {
-        private static readonly Brush CorrectBg = new SolidColorBrush(Color.FromRgb(0x00, 0xBF, 0xA5));
-        private static readonly Brush WrongBg = new SolidColorBrush(Color.FromRgb(0xFF, 0x52, 0x52));
+        private static readonly Brush CorrectBrush = new SolidColorBrush(Color.FromRgb(0x00, 0xBF, 0xA5));
+        private static readonly Brush WrongBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0x52, 0x52));
 
         private readonly string _carModel;
         private readonly int _subject;
@@ -229,7 +229,7 @@ namespace TheoryDesktop.Views
             TimerText.Text = TimeSpan.FromSeconds(Math.Max(0, _remainSeconds)).ToString(@"mm\:ss");
             // The timer turns red under one minute, orange under five minutes, and shows the
             // primary colour otherwise.
-            TimerText.Foreground = _remainSeconds < 60 ? WrongBg
+            TimerText.Foreground = _remainSeconds < 60 ? WrongBrush
                 : _remainSeconds < 300 ? (Brush)new BrushConverter().ConvertFrom("#FF9100")
                 : (Brush)FindResource("PrimaryBrush");
         }
@@ -316,7 +316,7 @@ namespace TheoryDesktop.Views
                 {
                     // Indexing _results here cannot throw, because IsLocked(i) has just confirmed
                     // that the key exists.
-                    border.Background = _results[i] ? CorrectBg : WrongBg;
+                    border.Background = _results[i] ? CorrectBrush : WrongBrush;
                     num.Foreground = Brushes.White;
                     num.Text = _results[i] ? "✓" : "✗";
                 }
@@ -518,14 +518,14 @@ namespace TheoryDesktop.Views
                     // tested below.
                     if (q.CorrectAnswers.Contains(i + 1))      // CorrectAnswers 1 起始
                     {
-                        border.Background = CorrectBg;
-                        border.BorderBrush = CorrectBg;
+                        border.Background = CorrectBrush;
+                        border.BorderBrush = CorrectBrush;
                         label.Foreground = Brushes.White;
                     }
                     else if (selected.Contains(i))
                     {
-                        border.Background = WrongBg;
-                        border.BorderBrush = WrongBg;
+                        border.Background = WrongBrush;
+                        border.BorderBrush = WrongBrush;
                         label.Foreground = Brushes.White;
                     }
                     else label.Foreground = (Brush)new BrushConverter().ConvertFrom("#C0C4D0");
@@ -653,14 +653,14 @@ namespace TheoryDesktop.Views
             {
                 var ok = _results[_index];
                 JudgeResultText.Text = ok ? "回答正确" : "回答错误";
-                JudgeResultText.Foreground = ok ? CorrectBg : WrongBg;
+                JudgeResultText.Foreground = ok ? CorrectBrush : WrongBrush;
             }
             else
             {
                 var selected = _answers.TryGetValue(_index, out var s) ? s.Select(i => i + 1).ToList() : new List<int>();
                 var ok = q.Check(selected);
                 JudgeResultText.Text = selected.Count == 0 ? "未作答" : ok ? "回答正确" : "回答错误";
-                JudgeResultText.Foreground = ok ? CorrectBg : WrongBg;
+                JudgeResultText.Foreground = ok ? CorrectBrush : WrongBrush;
             }
             CorrectAnswerText.Text = "正确答案:" + q.CorrectText;
             ExplainText.Text = string.IsNullOrWhiteSpace(q.Explain) ? "暂无解析" : q.Explain;
@@ -688,7 +688,7 @@ namespace TheoryDesktop.Views
         {
             var score = CurrentScore();
             CurrentScoreText.Text = FormatScore(score);
-            CurrentScoreText.Foreground = score < _paper.PassScore ? WrongBg : (Brush)FindResource("PrimaryBrush");
+            CurrentScoreText.Foreground = score < _paper.PassScore ? WrongBrush : (Brush)FindResource("PrimaryBrush");
         }
 
         private void ShowWrongPopup(int index)
@@ -848,7 +848,7 @@ namespace TheoryDesktop.Views
             ScoreText.Text = FormatScore(score);
             PassText.Text = pass ? "成绩合格" : "成绩不合格";
             PassTag.Background = pass ? (Brush)new BrushConverter().ConvertFrom("#E0F7F3") : (Brush)new BrushConverter().ConvertFrom("#FFF1F0");
-            PassText.Foreground = pass ? CorrectBg : WrongBg;
+            PassText.Foreground = pass ? CorrectBrush : WrongBrush;
             ResultCorrectText.Text = correct.ToString();
             ResultWrongText.Text = wrong.ToString();
             var m = _usedSeconds / 60;

@@ -153,11 +153,11 @@ namespace TheoryDesktop.Views
                     // Status is compared as a string, so a numeric 0 from JSON also matches
                     // through ToString.
                     var auditstatus = r["auditstatus"]?.ToString();     // 0 通过 1 不通过 其它 待审
-                    string chText;
-                    SolidColorBrush chFg, chBg;
-                    if (auditstatus == "0") { chText = "已通过"; chFg = Green; chBg = GreenBg; }
-                    else if (auditstatus == "1") { chText = "未通过"; chFg = Red; chBg = RedBg; }
-                    else { chText = "待审核"; chFg = Orange; chBg = OrangeBg; }
+                    string auditText;
+                    SolidColorBrush auditFg, auditBg;
+                    if (auditstatus == "0") { auditText = "已通过"; auditFg = Green; auditBg = GreenBg; }
+                    else if (auditstatus == "1") { auditText = "未通过"; auditFg = Red; auditBg = RedBg; }
+                    else { auditText = "待审核"; auditFg = Orange; auditBg = OrangeBg; }
 
                     FormatKind(r["kind"]?.ToString(), out var kText, out var kFg, out var kBg);
 
@@ -171,9 +171,9 @@ namespace TheoryDesktop.Views
                         KindText = kText,
                         KindFg = kFg,
                         KindBg = kBg,
-                        StatusText = chText,
-                        StatusFg = chFg,
-                        StatusBg = chBg,
+                        StatusText = auditText,
+                        StatusFg = auditFg,
+                        StatusBg = auditBg,
                         TimeRange = (r["startTime"]?.ToString() ?? "--") + " ~ " + (r["endTime"]?.ToString() ?? "--"),
                         DurationText = $"培训 {r["duartion"]?.ToObject<int>() ?? 0}分",
                         ValidText = $"有效 {r["vaildtime"]?.ToObject<int>() ?? 0}分",
