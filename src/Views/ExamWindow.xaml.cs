@@ -557,8 +557,7 @@ namespace TheoryDesktop.Views
             }
 
             // 单选/判断：点即判，答错弹悬浮框
-            HashSet<int> set;
-            if (!_answers.TryGetValue(_index, out set))
+            if (!_answers.TryGetValue(_index, out var set))
                 _answers[_index] = set = new HashSet<int>();
             // Single-choice and judgement questions keep exactly one selection, and each click is
             // judged at once.

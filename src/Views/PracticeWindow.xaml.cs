@@ -24,7 +24,7 @@ namespace TheoryDesktop.Views
         private readonly HashSet<int> _selected = new HashSet<int>();
         private bool _judged = false;
 
-        // ★ 本次练习计数 + 图片加载序号(防止快速翻页导致图片错位)
+        // 本次练习计数 + 图片加载序号(防止快速翻页导致图片错位)
         private int _sessionDone = 0;
         private int _sessionWrong = 0;
         /// <summary>
@@ -40,7 +40,7 @@ namespace TheoryDesktop.Views
         private List<PointInfo> _points;
 
         private bool _inSubView = false; // 是否处于章节/考点列表子视图
-        private string _currentImageUrl; // ★ 当前题图片地址,供点击放大预览使用
+        private string _currentImageUrl; // 当前题图片地址,供点击放大预览使用
 
         public PracticeWindow(string carModel, int subject, PracticeMode mode, PracticeFilter filter, string title, int cityId = 0)
         {
@@ -87,7 +87,7 @@ namespace TheoryDesktop.Views
             ShowLoading("正在加载专项分类...");
             try
             {
-                // ★ 并行发起章节/分组/考点/计数(4 个独立请求)
+                // 并行发起章节/分组/考点/计数(4 个独立请求)
                 var chaptersTask = QuestionService.GetChaptersAsync(_carModel, _subject);
                 var configTask = QuestionService.GetPracticeConfigAsync(_carModel, _subject);
                 var pointsTask = QuestionService.GetPointsAsync(_carModel, _subject);
@@ -414,7 +414,7 @@ namespace TheoryDesktop.Views
                 if (_questions.Count == 0)
                 {
                     MessageBox.Show(this, "暂无题目数据", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
-                    // ★ 专项子列表中题目为空时返回专项分类,不退出
+                    // 专项子列表中题目为空时返回专项分类,不退出
                     if (_mode == PracticeMode.Chapter && _inSubView)
                     {
                         await LoadHubAsync();
@@ -457,7 +457,7 @@ namespace TheoryDesktop.Views
             ConfirmBtn.Visibility = (q.Type == 3) ? Visibility.Visible : Visibility.Collapsed;
             ConfirmBtn.IsEnabled = true;
 
-            // ★ 切换题目时停止上一题的读题音频
+            // 切换题目时停止上一题的读题音频
             AudioService.Stop();
             UpdateAudioBtn();
 
@@ -465,7 +465,7 @@ namespace TheoryDesktop.Views
             TypeText.Text = q.TypeName;
             TypeTag.Background = new SolidColorBrush(q.Type == 3 ? Color.FromRgb(240, 235, 255) : Color.FromRgb(234, 242, 255));
 
-            // ★ 题干按考核词着色
+            // 题干按考核词着色
             RenderQuestionText(q);
 
             LoadImage(q.ImageUrl);
@@ -485,7 +485,7 @@ namespace TheoryDesktop.Views
 
         private async void LoadImage(string url)
         {
-            // ★ 按 seq 防止翻页后图片错位
+            // 按 seq 防止翻页后图片错位
             var seq = ++_imageSeq;
             // Set before the empty check, so preview opens nothing for a question without an
             // image.
@@ -744,7 +744,7 @@ namespace TheoryDesktop.Views
             // Saved in both branches, even when the list did not change.
             LocalStore.SaveWrongs(_carModel, _subject, _wrongs);
 
-            // ★ 作答记录同步
+            // 作答记录同步
             RecordSync.SyncAnswer(q, correct, chosen, _carModel, _subject);
 
             RefreshOptionColors();
@@ -800,8 +800,8 @@ namespace TheoryDesktop.Views
         {
             var q = _questions[_index];
             var primary = (Brush)FindResource("PrimaryBrush");
-            var successDeep = new SolidColorBrush(Color.FromRgb(0, 191, 165));
-            var dangerDeep = new SolidColorBrush(Color.FromRgb(255, 82, 82));
+            var successDeep = (Brush)FindResource("SuccessBrush");
+            var dangerDeep = (Brush)FindResource("DangerBrush");
             var border = (Brush)FindResource("BorderBrush");
             var lightBorder = new SolidColorBrush(Color.FromRgb(208, 213, 224));
 
