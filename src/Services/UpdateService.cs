@@ -83,7 +83,7 @@ namespace TheoryDesktop.Services
             return 0;
         }
 
-        private static int ParseInt(string s) { int v; return int.TryParse(s, out v) ? v : 0; }
+        private static int ParseInt(string s) { return int.TryParse(s, out int v) ? v : 0; }
 
         private static string ToFileName(string name)
         {

@@ -49,8 +49,7 @@ namespace TheoryDesktop.Services
                     status.IsValid = data["isValid"]?.ToObject<bool>() ?? false;
                     status.Flags = data["vip"]?.ToObject<int>() ?? 0;
                     status.VipName = data["vipDesc"]?.ToString() ?? data["vipName"]?.ToString() ?? "免费用户";
-                    DateTime exp;
-                    if (DateTime.TryParse(data["expireDate"]?.ToString(), out exp)) status.ExpireDate = exp;
+                    if (DateTime.TryParse(data["expireDate"]?.ToString(), out var exp)) status.ExpireDate = exp;
                 }
                 CacheMap[carModel] = new CacheEntry { Status = status, Time = DateTime.Now };
             }
